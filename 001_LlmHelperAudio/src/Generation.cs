@@ -1,5 +1,5 @@
 using System.Text.Json;
-using LlmHelper.Core;
+using System.Text.Json.Serialization;
 using Microsoft.Data.Sqlite;
 
 namespace LlmHelper.Audio;
@@ -49,4 +49,36 @@ public sealed record GeneratedSegment(
     string Status,
     double? Seconds,
     decimal CostUsd,
+    string? Error);
+
+/// <summary>Who asked: the app's own window, or an assistant over MCP (which the daily cap
+/// governs).</summary>
+[JsonConverter(typeof(JsonStringEnumConverter<AudioOrigin>))]
+public enum AudioOrigin
+{
+    Window,
+    Mcp,
+}
+
+/// <summary>
+/// What a generate run did: a row per speech segment, the estimate that passed the caps, what was
+/// spent, why it was refused (nothing sent) if it was, and today's MCP spend against the cap.
+/// </summary>
+public sealed record GenerateResult(
+    string Project,
+    IReadOnlyList<GeneratedSegment> Segments,
+    decimal EstimateUsd,
+    decimal SpentUsd,
+    string? Refused,
+    decimal TodayMcpUsd,
+    decimal DailyCapUsd,
+    bool Cancelled);
+
+/// <summary>A voice preview: the WAV to listen to, whether it came from the cache, its cost, or
+/// why there is none.</summary>
+public sealed record VoicePreviewResult(
+    string? Path,
+    bool Cached,
+    decimal CostUsd,
+    string? Refused,
     string? Error);

@@ -1,4 +1,3 @@
-using LlmHelper.Core.Agent;
 using LlmHelper.Core.Audio;
 using LlmHelper.Data;
 

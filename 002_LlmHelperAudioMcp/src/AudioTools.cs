@@ -307,7 +307,7 @@ public sealed class AudioTools
         CastMember member = new() { Name = "Preview", Provider = provider.Trim().ToLowerInvariant(), Model = model, Voice = voice, Style = style, Speed = speed };
         // This call has no try/catch, so any exception it throws reaches the MCP host instead of
         // coming back as an error reply.
-        PreviewResult result = await az.PreviewVoiceAsync(member,
+        VoicePreviewResult result = await az.PreviewVoiceAsync(member,
             text ?? "Here's how this voice sounds reading a line from your script.", language, AudioOrigin.Mcp,
             max_cost_usd, ct).ConfigureAwait(false);
         return Out(result);
