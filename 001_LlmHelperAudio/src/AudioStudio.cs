@@ -924,7 +924,7 @@ public sealed class AudioStudio
             using var reader = new AudioFileReader(path);
             return reader.TotalTime;
         }
-        catch (Exception ex) when (ex is COMException or InvalidOperationException or FormatException or ArgumentException or IOException)
+        catch (Exception ex) when (ex is COMException or DllNotFoundException or InvalidOperationException or FormatException or ArgumentException or IOException)
         {
             return null; // caller reports "file not readable"
         }

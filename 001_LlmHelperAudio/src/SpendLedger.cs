@@ -9,14 +9,15 @@ public sealed class SpendLedger
 {
     private readonly AudioPaths paths;
 
+    private static readonly JsonSerializerOptions Line = new(AudioSettings.Json) { WriteIndented = false };
+
     private readonly object sync = new();
 
     public SpendLedger(AudioPaths paths) => this.paths = paths;
 
     public void Record(AudioOrigin origin, string provider, decimal usd, string note)
     {
-        var line = JsonSerializer.Serialize(new SpendEntry(DateTime.Now, origin, provider, usd, note), AudioSettings.Json)
-            .ReplaceLineEndings(string.Empty);
+        var line = JsonSerializer.Serialize(new SpendEntry(DateTime.Now, origin, provider, usd, note), Line);
         lock (this.sync)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(this.paths.SpendLedger)!);
@@ -53,8 +54,8 @@ public sealed class SpendLedger
         }
     }
 
-    /// <summary>Money for messages: cents, or fractions of a cent where they matter ($0.0042).</summary>
-    public static string Usd(decimal amount) => "$" + amount.ToString("0.00##", CultureInfo.InvariantCulture);
+    /// <summary>Money for messages: cents, or fractions of a cent where they matter ($0.000405).</summary>
+    public static string Usd(decimal amount) => "$" + amount.ToString("0.00####", CultureInfo.InvariantCulture);
 
     private sealed record SpendEntry(DateTime Time, AudioOrigin Origin, string Provider, decimal Usd, string Note);
 }

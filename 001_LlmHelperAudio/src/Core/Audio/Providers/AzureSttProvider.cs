@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Text.Json;
 
 namespace LlmHelper.Core.Audio.Providers;
@@ -29,7 +28,7 @@ public sealed class AzureSttProvider(HttpClient http, Func<CancellationToken, Ta
         {
             Content = new ByteArrayContent(await File.ReadAllBytesAsync(request.Path, ct).ConfigureAwait(false)),
         };
-        message.Content.Headers.ContentType = MediaTypeHeaderValue.Parse("audio/wav; codecs=audio/pcm; samplerate=16000");
+        message.Content.Headers.TryAddWithoutValidation("Content-Type", "audio/wav; codecs=audio/pcm; samplerate=16000");
         message.Headers.Add("Ocp-Apim-Subscription-Key", credentials.Key);
         using var response = await http.SendAsync(message, ct).ConfigureAwait(false);
         await ServiceEndpoints.EnsureSuccessAsync(response, "Azure Speech", ct).ConfigureAwait(false);
