@@ -83,6 +83,11 @@ public static class ScriptParser
                 continue;
             }
             start ??= line;
+            rest = Directive.Replace(rest, m =>
+            {
+                ReadDirective(m.Groups[1].Value, line, directives, errors);
+                return string.Empty;
+            }).Trim();
             if (rest.StartsWith('@'))
             {
                 var colon = rest.IndexOf(':');
@@ -101,11 +106,6 @@ public static class ScriptParser
                 }
                 rest = colon < 0 ? string.Empty : rest[(colon + 1)..].Trim();
             }
-            rest = Directive.Replace(rest, m =>
-            {
-                ReadDirective(m.Groups[1].Value, line, directives, errors);
-                return string.Empty;
-            }).Trim();
             if (rest.Contains("[[", StringComparison.Ordinal) || rest.Contains("]]", StringComparison.Ordinal))
             {
                 errors.Add($"Line {line}: a [[directive]] isn't closed.");
