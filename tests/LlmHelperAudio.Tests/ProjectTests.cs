@@ -11,7 +11,12 @@ public sealed class ProjectTests
 
     private static readonly string Wav = Speak("Hello there, this is a test.");
 
-    private static readonly string Mp3 = ToMp3(Wav);
+    private static readonly string Mp3 = Encode(Wav, "speech.mp3", "-ar", "44100", "-ac", "2");
+
+    private static readonly string Ogg = Encode(Wav, "speech.ogg");
+
+    /// <summary>24-bit stereo, as recorders write it: a WAV that NAudio leaves to ffmpeg.</summary>
+    private static readonly string Wav24 = Encode(Wav, "stereo24.wav", "-ar", "48000", "-ac", "2", "-c:a", "pcm_s24le");
 
     [Fact]
     public void Save_project_reports_each_segment_and_get_and_list_projects_show_it()
@@ -86,15 +91,20 @@ public sealed class ProjectTests
     }
 
     [Fact]
-    public async Task Splice_joins_a_wav_and_an_mp3_with_a_trim_a_gain_and_a_gap()
+    public async Task Splice_joins_wavs_an_mp3_and_an_ogg_with_a_trim_a_gain_and_gaps_and_names_a_file_it_cannot_read()
     {
         var (tools, _) = New();
-        var inputs = $$"""[{"path":"{{Wav}}","trimStart":0.2,"gainDb":-6,"gapAfterMs":500},{"path":"{{Mp3}}","gainDb":-20}]""";
+        var inputs = $$"""[{"path":"{{Wav}}","trimStart":0.2,"gainDb":-6,"gapAfterMs":500},{"path":"{{Mp3}}","gainDb":-20},"""
+                     + $$"""{"path":"{{Ogg}}","gainDb":-20,"gapAfterMs":300},{"path":"{{Wav24}}","gainDb":-20}]""";
         var path = (string)J(await tools.Splice(inputs, "wav"))["path"]!;
-        Assert.Equal(AudioStudio.Info(Wav).Seconds - 0.2 + 0.5 + Seconds(Mp3), AudioStudio.Info(path).Seconds, 1);
+        Assert.Equal(AudioStudio.Info(Wav).Seconds - 0.2 + 0.5 + Seconds(Mp3) + Seconds(Ogg) + 0.3 + Seconds(Wav24),
+            AudioStudio.Info(path).Seconds, 1);
         var unchanged = (string)J(await tools.Splice(inputs.Replace("-6", "0"), "wav", Path.ChangeExtension(path, ".0.wav")))["path"]!;
         Assert.Equal(AudioStudio.Info(unchanged).PeakDb - 6, AudioStudio.Info(path).PeakDb, 0);
         Assert.Equal("Not found: /nowhere.wav", (string)J(await tools.Splice("""[{"path":"/nowhere.wav"}]"""))["problems"]![0]!);
+        var junk = Path.Combine(Path.GetDirectoryName(Wav)!, "junk.wav");
+        File.WriteAllText(junk, "not audio");
+        Assert.Contains("'junk.wav'", (string)J(await tools.Splice($$"""[{"path":"{{junk}}"}]"""))["error"]!);
     }
 
     [Fact]
@@ -115,10 +125,10 @@ public sealed class ProjectTests
         => double.Parse(Run("ffprobe", "-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", path),
             System.Globalization.CultureInfo.InvariantCulture);
 
-    private static string ToMp3(string wav)
+    private static string Encode(string wav, string name, params string[] options)
     {
-        var mp3 = Path.ChangeExtension(wav, ".mp3");
-        Run("ffmpeg", "-v", "error", "-y", "-i", wav, "-ar", "44100", "-ac", "2", mp3);
-        return mp3;
+        var path = Path.Combine(Path.GetDirectoryName(wav)!, name);
+        Run("ffmpeg", ["-v", "error", "-y", "-i", wav, .. options, path]);
+        return path;
     }
 }

@@ -7,7 +7,7 @@ namespace LlmHelper.Core.Audio;
 /// <summary>
 /// The audio pipeline's one format: mono float samples, at 24 kHz unless a caller asks for another
 /// rate (transcription reads at 16 kHz). Reads WAV through NAudio, MP3 through NLayer and anything
-/// else through ffmpeg; writes 16-bit WAV, and MP3 through ffmpeg.
+/// else, or what those two can't decode, through ffmpeg; writes 16-bit WAV, and MP3 through ffmpeg.
 /// </summary>
 public static class PcmAudio
 {
@@ -19,31 +19,45 @@ public static class PcmAudio
     /// <summary>Below this level (-40 dBFS) a sample counts as silence for <see cref="SoundBounds"/>.</summary>
     private const float SoundThreshold = 0.01f;
 
+    /// <summary>Any audio file as mono samples at <paramref name="sampleRate"/>. What NAudio or NLayer can't
+    /// decode goes to <paramref name="ffmpeg"/>, else ffmpeg on the PATH; a file that none of them reads
+    /// throws <see cref="IOException"/> naming it.</summary>
     public static float[] ReadFile(string path, int sampleRate = SampleRate, string? ffmpeg = null)
     {
-        switch (Path.GetExtension(path).ToLowerInvariant())
+        try
         {
-            case ".wav":
+            switch (Path.GetExtension(path).ToLowerInvariant())
             {
-                using var reader = new WaveFileReader(path);
-                var provider = reader.ToSampleProvider();
-                var interleaved = ReadAll(provider.Read, provider.WaveFormat.SampleRate * provider.WaveFormat.Channels);
-                return Resample(Downmix(interleaved, provider.WaveFormat.Channels), provider.WaveFormat.SampleRate, sampleRate);
-            }
-            case ".mp3":
-            {
-                using var mpeg = new MpegFile(path);
-                var interleaved = ReadAll(mpeg.ReadSamples, mpeg.SampleRate * mpeg.Channels);
-                return Resample(Downmix(interleaved, mpeg.Channels), mpeg.SampleRate, sampleRate);
-            }
-            default:
-                if (ffmpeg is null)
+                case ".wav":
                 {
-                    throw new NotSupportedException(
-                        $"'{Path.GetFileName(path)}' needs ffmpeg to be read (only WAV and MP3 are read without it): "
-                        + "install ffmpeg or set ffmpegPath in settings.json.");
+                    using var reader = new WaveFileReader(path);
+                    var provider = reader.ToSampleProvider();
+                    var interleaved = ReadAll(provider.Read, provider.WaveFormat.SampleRate * provider.WaveFormat.Channels);
+                    return Resample(Downmix(interleaved, provider.WaveFormat.Channels), provider.WaveFormat.SampleRate, sampleRate);
                 }
-                return Ffmpeg.Decode(ffmpeg, path, sampleRate);
+                case ".mp3":
+                {
+                    using var mpeg = new MpegFile(path);
+                    var interleaved = ReadAll(mpeg.ReadSamples, mpeg.SampleRate * mpeg.Channels);
+                    return Resample(Downmix(interleaved, mpeg.Channels), mpeg.SampleRate, sampleRate);
+                }
+            }
+        }
+        catch (Exception ex) when (ex is FormatException or ArgumentException or InvalidDataException or IOException)
+        {
+            // NAudio refuses extensible (24-bit, multichannel) WAV and NLayer odd MP3s; ffmpeg may read them.
+        }
+        var exe = ffmpeg ?? Ffmpeg.OnPath()
+            ?? throw new IOException(
+                $"Can't read '{Path.GetFileName(path)}' without ffmpeg (only plain WAV and MP3 are read without it): "
+                + "install ffmpeg or set ffmpegPath in settings.json.");
+        try
+        {
+            return Ffmpeg.Decode(exe, path, sampleRate);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or NotSupportedException)
+        {
+            throw new IOException(ex.Message, ex);
         }
     }
 
