@@ -463,10 +463,11 @@ public sealed class AudioStudio
                 // returned spend.
                 return Result(null, spent, true); // this segment's spend was never recorded
             }
-            catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or IOException or FormatException)
+            catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or IOException or FormatException
+                                           or OperationCanceledException)
             {
-                // One failing segment becomes an "error" row and the loop continues. Nothing is
-                // recorded in the ledger for it.
+                // One failing segment, a request timeout included, becomes an "error" row and the
+                // loop continues. Nothing is recorded in the ledger for it.
                 rows.Add(new GeneratedSegment(p.Segment.Index, "error", null, 0m, ex.Message));
             }
         }
@@ -1061,7 +1062,9 @@ public sealed class AudioStudio
                     // becomes 604.2 s.
                     segments.AddRange(result.Segments.Select(s => s with { Start = s.Start + offset, End = s.End + offset }));
                 }
-                catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or IOException or System.Text.Json.JsonException)
+                // A request timeout is a failed part too; only the caller's own cancel ends the loop.
+                catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or IOException or System.Text.Json.JsonException
+                                           || (ex is OperationCanceledException && !ct.IsCancellationRequested))
                 {
                     problems.Add($"Part {i + 1} ({TimeSpan.FromSeconds(offset):hh\\:mm\\:ss}): {ex.Message}");
                 }
@@ -1225,7 +1228,7 @@ public sealed class AudioStudio
             try
             {
                 var saved = JsonSerializer.Deserialize<SavedTranscript>(File.ReadAllText(file), AudioSettings.Json);
-                if (saved is null)
+                if (saved?.Text is null)
                 {
                     continue;
                 }
@@ -1246,8 +1249,11 @@ public sealed class AudioStudio
     /// engine wrote — the caller names the file (P14, no guessing).</summary>
     public (string Text, IReadOnlyList<SttSegment> Segments) LoadTranscript(string jsonPath)
     {
-        var saved = JsonSerializer.Deserialize<SavedTranscript>(File.ReadAllText(jsonPath), AudioSettings.Json)
-                    ?? throw new InvalidOperationException("Not a transcript: " + jsonPath);
+        var saved = JsonSerializer.Deserialize<SavedTranscript>(File.ReadAllText(jsonPath), AudioSettings.Json);
+        if (saved?.Text is null)
+        {
+            throw new InvalidOperationException("Not a transcript: " + jsonPath);
+        }
         return (saved.Text, saved.Segments);
     }
 

@@ -22,12 +22,12 @@ internal static class TestEnv
 
     /// <summary>A studio and its tools over a fresh data root whose settings.json points the local
     /// whisper provider at the stand-in, wired as Program wires them.</summary>
-    public static (AudioTools Tools, AudioStudio Studio) New(decimal dailyCap = 2m)
+    public static (AudioTools Tools, AudioStudio Studio) New(decimal dailyCap = 2m, HttpClient? http = null)
     {
         var root = Directory.CreateTempSubdirectory("llmhelper-audio-").FullName;
         File.WriteAllText(Path.Combine(root, "settings.json"),
             $$"""{"mcpDailyCapUsd": {{dailyCap}}, "localWhisperBaseUrl": "{{Url}}/local"}""");
-        var studio = AudioStudio.CreateDefault(paths: new AudioPaths(root));
+        var studio = AudioStudio.CreateDefault(http, paths: new AudioPaths(root));
         return (new AudioTools(studio), studio);
     }
 

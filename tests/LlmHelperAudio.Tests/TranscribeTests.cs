@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using static LlmHelper.Audio.Tests.TestEnv;
 
@@ -41,12 +43,16 @@ public sealed class TranscribeTests
     }
 
     [Fact]
-    public async Task Transcribe_refuses_over_the_ceiling_and_reports_unknown_models_and_missing_files()
+    public async Task Transcribe_refuses_over_the_ceiling_and_reports_unknown_models_missing_files_and_timeouts()
     {
-        var (tools, studio) = New();
+        var (tools, studio) = New(http: new HttpClient { Timeout = TimeSpan.FromSeconds(1) });
         Assert.Contains("is over max_cost_usd", (string)J(await tools.Transcribe(Wav, 0.00001m))["refused"]!);
         Assert.StartsWith("openai has no model 'nope'", (string)J(await tools.Transcribe(Wav, 1m, model: "nope"))["problems"]![0]!);
         Assert.Equal("Not found: /nowhere.wav", (string)J(await tools.Transcribe("/nowhere.wav", 1m))["problems"]![0]!);
+        var silent = new TcpListener(IPAddress.Loopback, 0); // takes the connection and never answers
+        silent.Start();
+        File.WriteAllText(studio.Paths.SettingsFile, $$"""{"localWhisperBaseUrl": "http://{{silent.LocalEndpoint}}"}""");
+        Assert.Contains("Timeout", (string)J(await tools.Transcribe(Wav, 0m, "localwhisper"))["problems"]![0]!);
         Assert.False(Directory.Exists(studio.Paths.Transcripts) || File.Exists(studio.Paths.SpendLedger));
     }
 
